@@ -74,6 +74,11 @@ namespace BRARETIA.GoogleCalendar
         [Tooltip("Token File location on computer.  DO NOT enter the filename")]
         public string TokenFile { get; set; }
 
+        [Required]
+        [DefaultValue("https://www.googleapis.com/calendar/v3/")]
+        [Tooltip("Google Calendar API Address")]
+        public string CalendarAddress { get; set; }
+
         private bool IsConnected => DataAdapter != null;
 
         EwsServerDataAdapter _dataAdapter;
@@ -250,6 +255,7 @@ namespace BRARETIA.GoogleCalendar
                 {
                     HttpClientInitializer = credential,
                     ApplicationName = _applicationName,
+                    BaseUri = CalendarAddress,
                 });
 
                 // Define parameters of request.
@@ -257,7 +263,7 @@ namespace BRARETIA.GoogleCalendar
                 request.TimeMin = DateTime.Now.Date.AddDays(-1 * CalendarLeadDays);
                 request.ShowDeleted = false;
                 request.SingleEvents = true;
-                request.MaxResults = 10;
+                request.MaxResults = MaxRecords;
                 request.OrderBy = EventsResource.ListRequest.OrderByEnum.StartTime;
 
                 // List events.

@@ -24,7 +24,7 @@ namespace Credential_Generator
         static void Main(string[] args)
         {
             Console.WriteLine("You will see a browser window open to ask for you Google authentication credentials.");
-            using (var stream = new FileStream(AssemblyDirectory + @"\client_secret.json", FileMode.Open, FileAccess.Read))
+            using (var stream = new FileStream(Path.Combine(AssemblyDirectory, "client_secret.json"), FileMode.Open, FileAccess.Read))
             {
                 var credentialFileName = AssemblyDirectory;
                 credentialFileName = Path.Combine(credentialFileName, ".credentials/google-calendar.json");
