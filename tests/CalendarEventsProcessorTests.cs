@@ -26,8 +26,11 @@ namespace Tests
             return port;
         }
 
-        /// <summary>A time some minutes from now, as Google gives it in the calendar's zone, Asia/Tokyo.</summary>
-        static string At(int minutes) => DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9)).AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:sszzz");
+        /// <summary>Now in the calendar's zone, Asia/Tokyo, taken once so that a test's times agree to the second.</summary>
+        static readonly DateTimeOffset Now = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9));
+
+        /// <summary>A time some minutes from now, as Google gives it in the calendar's zone.</summary>
+        static string At(int minutes) => Now.AddMinutes(minutes).ToString("yyyy-MM-ddTHH:mm:sszzz");
 
         static string Event(string summary, int start, int end, string reminders = "{\"useDefault\":true}") =>
             $"{{\"summary\":\"{summary}\",\"start\":{{\"dateTime\":\"{At(start)}\"}},\"end\":{{\"dateTime\":\"{At(end)}\"}},\"reminders\":{reminders}}}";
@@ -78,9 +81,8 @@ namespace Tests
         [InlineData("past first", 1)]
         public void EventsAllDayOrPastMaxRecordsAreNotOnNow(string name, int maxRecords)
         {
-            var today = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9)).Date;
             var items = Run(name, name == "all-day"
-                ? $"{{\"summary\":\"Holiday\",\"start\":{{\"date\":\"{today:yyyy-MM-dd}\"}},\"end\":{{\"date\":\"{today.AddDays(1):yyyy-MM-dd}\"}}}}"
+                ? $"{{\"summary\":\"Holiday\",\"start\":{{\"date\":\"{Now:yyyy-MM-dd}\"}},\"end\":{{\"date\":\"{Now.AddDays(1):yyyy-MM-dd}\"}}}}"
                 : Event("Earlier", -120, -60) + "," + Event("Standup", -30, 30), set: x => x.MaxRecords = maxRecords);
 
             Assert.Equal(false, items["Occupancy"].Value);
