@@ -17,6 +17,8 @@ namespace Tests
         static readonly string Prefix = $"http://127.0.0.1:{FreePort()}/calendar/v3/";
         static readonly HttpListener Server = CalendarServer.Start(CalendarFile, Prefix);
 
+        static CalendarEventsProcessorTests() => CredentialGeneratorTests.WriteSecretAndToken();
+
         static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -37,7 +39,6 @@ namespace Tests
 
         static Dictionary<string, EwsValueItem> Run(string serverName, string items, int defaultReminder = 10, Action<CalendarEventsProcessor> set = null)
         {
-            CredentialGeneratorTests.WriteSecretAndToken();
             File.WriteAllText(CalendarFile, $"{{\"timeZone\":\"Asia/Tokyo\",\"defaultReminders\":[{{\"method\":\"popup\",\"minutes\":{defaultReminder}}}],\"items\":[{items}]}}");
             var processor = new CalendarEventsProcessor
             {

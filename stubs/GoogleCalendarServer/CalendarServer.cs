@@ -61,7 +61,8 @@ namespace GoogleCalendarServer
             IEnumerable<JsonNode> items = calendar["items"]?.AsArray() ?? new JsonArray();
             if (query["timeMin"] != null)
             {
-                items = items.Where(x => When(x["end"], zone) > DateTimeOffset.Parse(query["timeMin"]));
+                var timeMin = DateTimeOffset.Parse(query["timeMin"]);
+                items = items.Where(x => When(x["end"], zone) > timeMin);
             }
             if (query["showDeleted"] != "true")
             {

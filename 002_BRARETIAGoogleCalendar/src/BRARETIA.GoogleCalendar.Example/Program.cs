@@ -17,8 +17,9 @@ namespace BRARETIA.GoogleCalendar.Example
             }
             foreach (var arg in args)
             {
-                var setting = settings[arg.Substring(0, arg.IndexOf('='))];
-                setting.SetValue(processor, setting.Converter.ConvertFromInvariantString(arg.Substring(arg.IndexOf('=') + 1)));
+                var nameValue = arg.Split('=', 2);
+                var setting = settings[nameValue[0]];
+                setting.SetValue(processor, setting.Converter.ConvertFromInvariantString(nameValue[1]));
             }
 
             var prompts = 0;
