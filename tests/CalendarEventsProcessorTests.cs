@@ -28,7 +28,7 @@ namespace Tests
             return port;
         }
 
-        /// <summary>Now in the calendar's zone, Asia/Tokyo, taken once so that a test's times agree to the second.</summary>
+        /// <summary>Now in the calendar's zone, Asia/Tokyo, not the machine's, taken once so that a test's times agree to the second.</summary>
         static readonly DateTimeOffset Now = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9));
 
         /// <summary>A time some minutes from now, as Google gives it in the calendar's zone.</summary>

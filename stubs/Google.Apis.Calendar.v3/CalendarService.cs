@@ -117,10 +117,8 @@ namespace Google.Apis.Calendar.v3.Data
 
     public class EventDateTime
     {
-        [JsonProperty("dateTime")] private System.DateTimeOffset? DateTimeRaw { get; set; }
-
-        /// <summary>The wall-clock time the event's dateTime gives, its offset dropped.</summary>
-        public virtual System.DateTime? DateTime => DateTimeRaw?.DateTime;
+        /// <summary>The event's dateTime as Google.Apis' serializer reads it: a time with an offset comes in the machine's local time.</summary>
+        [JsonProperty("dateTime")] public virtual System.DateTime? DateTime { get; set; }
     }
 
     public class EventReminder

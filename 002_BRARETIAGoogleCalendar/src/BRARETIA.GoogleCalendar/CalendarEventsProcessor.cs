@@ -301,8 +301,8 @@ namespace BRARETIA.GoogleCalendar
                                 }
                             }
                         }
-                        LocalDateTime eventStartAsLocal = new LocalDateTime(eventStart.Value.Year, eventStart.Value.Month, eventStart.Value.Day, eventStart.Value.Hour, eventStart.Value.Minute, eventStart.Value.Second); //needs the timestamp without the offset, which is added by virtue of returning this event from the API call in the next line
-                        LocalDateTime eventEndAsLocal = new LocalDateTime(eventItem.End.DateTime.Value.Year, eventItem.End.DateTime.Value.Month, eventItem.End.DateTime.Value.Day, eventItem.End.DateTime.Value.Hour, eventItem.End.DateTime.Value.Minute, eventItem.End.DateTime.Value.Second); //needs the timestamp without the offset, which is added by virtue of returning this event from the API call in the next line
+                        LocalDateTime eventStartAsLocal = LocalDateTimeFromDateTime(eventStart, calendarTimeZone); //the API call returns the time in the processor's local time; this is its time on the calendar's clock
+                        LocalDateTime eventEndAsLocal = LocalDateTimeFromDateTime(eventItem.End.DateTime, calendarTimeZone); //the API call returns the time in the processor's local time; this is its time on the calendar's clock
                         DateTime eventStartUTC = calendarTimeZone.AtStrictly(eventStartAsLocal).ToDateTimeUtc();
                         DateTime eventEndUTC = calendarTimeZone.AtStrictly(eventEndAsLocal).ToDateTimeUtc();
                         if (DateTime.UtcNow > eventStartUTC && DateTime.UtcNow < eventEndUTC)
@@ -329,12 +329,12 @@ namespace BRARETIA.GoogleCalendar
                         _dataAdapter.ModifyValueItemValue(_eventSummary, "INACTIVE", EwsValueStateEnum.Good);
                         _dataAdapter.ModifyValueItemValue(_nextEvent, string.Empty, EwsValueStateEnum.Good);
                     }
-                    var nextEvent = events.Items.Where(evt => evt.Start.DateTime != null && calendarTimeZone.AtStrictly(LocalDateTimeFromDateTime(evt.Start.DateTime)).ToDateTimeUtc() > DateTime.UtcNow).OrderBy(evt => evt.Start.DateTime).FirstOrDefault();
+                    var nextEvent = events.Items.Where(evt => evt.Start.DateTime != null && calendarTimeZone.AtStrictly(LocalDateTimeFromDateTime(evt.Start.DateTime, calendarTimeZone)).ToDateTimeUtc() > DateTime.UtcNow).OrderBy(evt => evt.Start.DateTime).FirstOrDefault();
                     if (nextEvent != null)
                     {
                         if (nextEvent.Start.DateTime != null)
                         {
-                            LocalDateTime nextEventStart = new LocalDateTime(nextEvent.Start.DateTime.Value.Year, nextEvent.Start.DateTime.Value.Month, nextEvent.Start.DateTime.Value.Day, nextEvent.Start.DateTime.Value.Hour, nextEvent.Start.DateTime.Value.Minute, nextEvent.Start.DateTime.Value.Second); //the value needs to be minus the offset and without knowledge of the offset, otherwise it will assume it is local to where the processor is running
+                            LocalDateTime nextEventStart = LocalDateTimeFromDateTime(nextEvent.Start.DateTime, calendarTimeZone); //the value is in the processor's local time; this is its time on the calendar's clock
                             DateTime nextEventUTC = calendarTimeZone.AtStrictly(nextEventStart).ToDateTimeUtc();
                             _dataAdapter.ModifyValueItemValue(_nextEvent, $"{nextEvent.Summary} - Starting at: {nextEventUTC.ToLocalTime()}", EwsValueStateEnum.Good);
                         }
@@ -407,11 +407,11 @@ namespace BRARETIA.GoogleCalendar
             }
         }
 
-        private static LocalDateTime LocalDateTimeFromDateTime(DateTime? dateTime)
+        private static LocalDateTime LocalDateTimeFromDateTime(DateTime? dateTime, DateTimeZone zone)
         {
             if (dateTime.HasValue)
             {
-                return new LocalDateTime(dateTime.Value.Year, dateTime.Value.Month, dateTime.Value.Day, dateTime.Value.Hour, dateTime.Value.Minute, dateTime.Value.Second);
+                return Instant.FromDateTimeUtc(dateTime.Value.ToUniversalTime()).InZone(zone).LocalDateTime;
             }
             else
             {
