@@ -26,8 +26,7 @@ namespace Credential_Generator
             Console.WriteLine("You will see a browser window open to ask for you Google authentication credentials.");
             using (var stream = new FileStream(Path.Combine(AssemblyDirectory, "client_secret.json"), FileMode.Open, FileAccess.Read))
             {
-                var credentialFileName = AssemblyDirectory;
-                credentialFileName = Path.Combine(credentialFileName, ".credentials/google-calendar.json");
+                var credentialFileName = Path.Combine(AssemblyDirectory, ".credentials/google-calendar.json");
 
                 var credentials = GoogleWebAuthorizationBroker.AuthorizeAsync(
                     GoogleClientSecrets.Load(stream).Secrets,
