@@ -239,15 +239,13 @@ namespace BRARETIA.GoogleCalendar
                 {
                     // The token file stores the user's access and refresh tokens, and is created
                     // automatically when the authorization flow completes for the first time.
-                    string credPath = TokenFile;
-
                     credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
                         GoogleClientSecrets.FromStream(stream).Secrets,
                         _scopes,
                         "user",
                         CancellationToken.None,
-                        new FileDataStore(credPath, true)).Result;
-                    Logger.LogTrace(LogCategory.Processor, "Credential file saved to: " + credPath);
+                        new FileDataStore(TokenFile, true)).Result;
+                    Logger.LogTrace(LogCategory.Processor, "Credential file saved to: " + TokenFile);
                 }
 
                 // Create Google Calendar API service.
